@@ -26,3 +26,7 @@ public sealed record ObjectModified(
 public sealed record ObjectDeleted(
     ObjectId Id,
     CollabObject LastKnown) : ModelEffect;
+
+public sealed record EdgeConnected(Edge Edge) : ModelEffect;
+
+public sealed record EdgeDisconnected(Edge Edge) : ModelEffect;
