@@ -158,8 +158,8 @@ public sealed class ChunkMaterializer
     /// </summary>
     public void RegisterMaterialized(CollabObject collabObj)
     {
-        // The lookup is recursive, so objects nested inside other objects are found as well.
-        var gh = _liveDocument.FindObject(collabObj.Id.Value, recursive: true)
+        // The lookup is not top-level-only, so objects nested inside other objects are found as well.
+        var gh = _liveDocument.FindObject(collabObj.Id.Value, topLevelOnly: false)
             ?? throw new InvalidOperationException($"MergeDocument didn't produce object {collabObj.Id} on the live document.");
 
         _realized.RegisterObject(collabObj.Id, gh);
@@ -215,7 +215,7 @@ public sealed class ChunkMaterializer
 
         foreach (var collabObj in bootstrapped.Objects.Values)
         {
-            var gh = _liveDocument.FindObject(collabObj.Id.Value, recursive: true)
+            var gh = _liveDocument.FindObject(collabObj.Id.Value, topLevelOnly: false)
                 ?? throw new MaterializationException(
                     $"Bootstrap seed mismatch: object {collabObj.Id} is in the bootstrapped " +
                     "CollabDocument but was not found on the live GH_Document.");

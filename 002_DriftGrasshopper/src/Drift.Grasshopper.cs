@@ -37,6 +37,9 @@ internal sealed class ChunkSettlement
     public bool MarkResolved(Edge edge) => _expectedEdges.Contains(edge) && _resolvedEdges.Add(edge);
 }
 
+// An edge parked until the params it still misses are registered on the canvas.
+internal sealed record PendingEdge(OperationId ChunkId, Edge Edge, HashSet<ParamId> StillMissing);
+
 /// <summary>
 /// Tracks what already exists on an open canvas: which CollabCore
 /// objects/params are already materialized (and as what runtime object).
@@ -232,7 +235,7 @@ public static class GhSemanticExtractor
     public static CollabObject ToCollabObject(IGH_DocumentObject obj)
     {
         var kind = ClassifyKind(obj);
-        var state = kind switch
+        ObjectState state = kind switch
         {
             ObjectKind.Component => BuildComponentState((IGH_Component)obj),
             ObjectKind.Param => BuildParamState(obj),
