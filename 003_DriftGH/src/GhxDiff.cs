@@ -3,6 +3,13 @@ using Grasshopper.Kernel;
 
 namespace DriftGH
 {
+    internal enum GhxChangeType
+    {
+        Added,
+        Removed,
+        Modified
+    }
+
     internal class GhxDiffEntry
     {
         public GhxChangeType ChangeType { get; set; }

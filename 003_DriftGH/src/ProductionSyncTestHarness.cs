@@ -37,7 +37,7 @@ public static class ProductionSyncTestHarness
         // its text is appended to every non-FAIL result.
         session.Welcome += w => welcomeStatus = $"welcome clientId={w.ClientId} hasSnapshot={w.HasSnapshot}";
 
-        var connected = session.ConnectAsync(new Uri(serverUri), userName, docId, isReconnect: false);
+        var connected = session.ConnectAsync(new Uri(serverUri), userName, docId, openFromGit: false);
         // Wait returns false on timeout without cancelling the task, so a late connect can still
         // complete on the abandoned session.
         if (!connected.Wait(TimeSpan.FromSeconds(15))) { return "FAIL: ConnectAsync timed out"; }

@@ -35,7 +35,7 @@ internal class RealtimeChangeTracker
     {
         // The comparison form includes the locked state, so a lock toggle alone shows up as
         // Modified in DetectChanges unless the caller skips that guid.
-        _baseline[guid] = GhDocumentSnapshot.SerializeObjectForComparison(obj, includeLockedState: true);
+        _baseline[guid] = GhDocumentSnapshot.SerializeObjectForComparison(obj);
         _lastKnownGoodXml[guid] = GhDocumentSnapshot.SerializeObject(obj);
         _lockedBaseline[guid] = (obj as IGH_ActiveObject)?.Locked ?? false;
     }
@@ -64,7 +64,7 @@ internal class RealtimeChangeTracker
         IReadOnlyDictionary<Guid, bool> unrelatedLockedStates = GhDocumentSnapshot.ReadOwnedLockedStates(_lastKnownGoodXml[guid], ownedParamGuids);
         // Owned lock flags are taken from the last known good XML, so a pending local lock is not
         // overwritten by the echo of the semantic op.
-        _baseline[guid] = GhDocumentSnapshot.WithLockedState(GhDocumentSnapshot.SerializeObjectForComparison(obj, includeLockedState: true), unrelatedLockedStates);
+        _baseline[guid] = GhDocumentSnapshot.WithLockedState(GhDocumentSnapshot.SerializeObjectForComparison(obj), unrelatedLockedStates);
         _lastKnownGoodXml[guid] = GhDocumentSnapshot.WithLockedState(GhDocumentSnapshot.SerializeObject(obj), unrelatedLockedStates);
     }
     public void MarkLockedSynced(IGH_ActiveObject obj)
@@ -84,7 +84,7 @@ internal class RealtimeChangeTracker
     {
         // A missing baseline entry counts as a change, matching the Added case in DetectChanges.
         return !_baseline.TryGetValue(obj.InstanceGuid, out string? comparisonXml)
-            || comparisonXml != GhDocumentSnapshot.SerializeObjectForComparison(obj, includeLockedState: true);
+            || comparisonXml != GhDocumentSnapshot.SerializeObjectForComparison(obj);
     }
     public void MarkSyncedFromXml(Guid guid, string comparisonXml, string fullXml)
     {
@@ -134,7 +134,7 @@ internal class RealtimeChangeTracker
             {
                 // Lock/unlock only: package update carries full XML (content may already match).
             }
-            else if (GhDocumentSnapshot.SerializeObjectForComparison(pair.Value, includeLockedState: true) != _baseline[pair.Key])
+            else if (GhDocumentSnapshot.SerializeObjectForComparison(pair.Value) != _baseline[pair.Key])
             {
                 changes.Add(new RtChange
                 {
@@ -168,7 +168,7 @@ internal class RealtimeChangeTracker
         if (doc is null) return outp;
         foreach (KeyValuePair<Guid, IGH_DocumentObject> pair in GhDocumentSnapshot.IndexByGuid(doc))
         {
-            outp[pair.Key] = GhDocumentSnapshot.SerializeObjectForComparison(pair.Value, includeLockedState: true);
+            outp[pair.Key] = GhDocumentSnapshot.SerializeObjectForComparison(pair.Value);
         }
         return outp;
     }

@@ -3,6 +3,13 @@ using Grasshopper.Kernel;
 
 namespace DriftGH;
 
+internal enum RtChangeType
+{
+    Added,
+    Modified,
+    Removed,
+}
+
 /// <summary>
 /// One local graph change translated into collab-model terms: the kind of change, the
 /// affected object's GUID and the document object itself.

@@ -6,7 +6,7 @@ using Grasshopper.Kernel.Special;
 
 namespace Grasshopper
 {
-    public static class Instances
+    public static partial class Instances
     {
         public static GH_ComponentServer ComponentServer { get; } = new();
     }

@@ -329,10 +329,12 @@ namespace Grasshopper.Kernel
         }
     }
 
-    /// <summary>A document: its top-level objects, in order.</summary>
+    /// <summary>A document: its top-level objects, in order, and its undo history.</summary>
     public class GH_Document
     {
         private readonly List<IGH_DocumentObject> _objects = new();
+
+        public Undo.GH_UndoServer UndoServer { get; } = new();
 
         public IList<IGH_DocumentObject> Objects => new ReadOnlyCollection<IGH_DocumentObject>(_objects);
 
@@ -362,6 +364,25 @@ namespace Grasshopper.Kernel
             }
             return null;
         }
+
+        /// <summary>Removes a top-level object and every wire into or out of its params.</summary>
+        public bool RemoveObject(IGH_DocumentObject obj, bool update)
+        {
+            if (!_objects.Remove(obj)) return false;
+            foreach (var param in ParamsOf(obj))
+            {
+                param.RemoveAllSources();
+                foreach (var recipient in param.Recipients.ToList()) recipient.RemoveSource(param);
+            }
+            return true;
+        }
+
+        internal static IEnumerable<IGH_Param> ParamsOf(IGH_DocumentObject obj) => obj switch
+        {
+            IGH_Param param => new[] { param },
+            IGH_Component component => component.Params.Input.Concat(component.Params.Output),
+            _ => Enumerable.Empty<IGH_Param>(),
+        };
 
         /// <summary>Moves the other document's objects into this one, as they are.</summary>
         public void MergeDocument(GH_Document other)
