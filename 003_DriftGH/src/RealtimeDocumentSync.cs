@@ -125,7 +125,8 @@ internal sealed class RealtimeDocumentSync
         CollaborationUndoHistory.Invalidate(_doc, new[] { guid });
     }
 
-    private static OperationPayload ToPayload(string? opType, string? payloadJson)
+    /// <summary>A core op's payload as a CollabCore payload; the server stand-in reads ops the same way.</summary>
+    internal static OperationPayload ToPayload(string? opType, string? payloadJson)
     {
         var json = payloadJson ?? throw new InvalidOperationException($"Committed {opType} op has no payload.");
         switch (opType)
