@@ -80,13 +80,18 @@ internal sealed class RealtimeDocumentSync
                     _tracker.MarkRemoved(deleted.Id.Value);
                     removed.Add(deleted.Id.Value);
                     break;
-                case EdgeConnected or EdgeDisconnected when !op.IsLocal:
-                    var targetParam = effect is EdgeConnected c ? c.Edge.TargetParamId : ((EdgeDisconnected)effect).Edge.TargetParamId;
-                    _materializer.ReconcileTargetSources(targetParam, _model.Connections
-                        .Where(e => e.TargetParamId == targetParam).OrderBy(e => e.TargetSourceIndex).ToList());
+                case EdgeConnected connected when !op.IsLocal:
+                    ReconcileSourcesOf(connected.Edge.TargetParamId);
+                    break;
+                case EdgeDisconnected disconnected when !op.IsLocal:
+                    ReconcileSourcesOf(disconnected.Edge.TargetParamId);
                     break;
             }
         }
+
+        // A target's wires follow the canonical edges into it, in TargetSourceIndex order.
+        void ReconcileSourcesOf(ParamId target) => _materializer.ReconcileTargetSources(target, _model.Connections
+            .Where(e => e.TargetParamId == target).OrderBy(e => e.TargetSourceIndex).ToList());
 
         foreach (var obj in _touched.Distinct().Where(o => !removed.Contains(o.InstanceGuid)))
             _tracker.MarkSemanticSynced(obj.InstanceGuid, obj);
