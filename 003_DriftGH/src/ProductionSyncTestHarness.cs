@@ -363,7 +363,7 @@ public static class ProductionSyncTestHarness
         }
     }
 
-    private static RtChunkObject ToComponentWire(IGH_Component comp)
+    internal static RtChunkObject ToComponentWire(IGH_Component comp)
     {
         var slots = new List<RtChunkParamSlot>();
         // Input and output indices each restart at 0, giving the position within that side.
@@ -390,7 +390,7 @@ public static class ProductionSyncTestHarness
         };
     }
 
-    private static RtChunkObject ToStandaloneParamWire(IGH_DocumentObject obj)
+    internal static RtChunkObject ToStandaloneParamWire(IGH_DocumentObject obj)
     {
         return new RtChunkObject
         {

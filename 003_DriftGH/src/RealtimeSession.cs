@@ -23,7 +23,7 @@ internal sealed class RealtimeSession : IDisposable
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "DriftGH",
         $"realtime-{System.Diagnostics.Process.GetCurrentProcess().Id}.log");
-    private static readonly HashSet<string> CoreOpTypes = new()
+    internal static readonly HashSet<string> CoreOpTypes = new()
     {
         "create_chunk", "modify_object", "delete_object", "connect_edge", "disconnect_edge", "graph_edit"
     };

@@ -128,11 +128,6 @@ internal sealed class Repo(string owner)
 
 internal sealed class Server(ILogger log)
 {
-    private static readonly HashSet<string> CoreOpTypes = new()
-    {
-        "create_chunk", "modify_object", "delete_object", "connect_edge", "disconnect_edge", "graph_edit"
-    };
-
     // Messages are handled one at a time across all rooms, so every client sees one order.
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly Dictionary<string, Room> _rooms = new();
@@ -357,7 +352,7 @@ internal sealed class Server(ILogger log)
     /// </summary>
     private static async Task OpAsync(Client client, Room room, RtOpOut op)
     {
-        var core = CoreOpTypes.Contains(op.OpType ?? "");
+        var core = RealtimeSession.CoreOpTypes.Contains(op.OpType ?? "");
         var payloadJson = op.ContentRef is null ? op.PayloadJson : client.Uploads[op.ContentRef];
         try
         {

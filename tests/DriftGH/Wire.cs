@@ -7,22 +7,9 @@ namespace Collab.Tests.DriftGH;
 /// <summary>Canvas objects in the wire form a client sends them in.</summary>
 internal static class Wire
 {
-    public static RtChunkObject Of(IGH_DocumentObject obj) => new()
-    {
-        ObjectGuid = obj.InstanceGuid.ToString(),
-        Kind = obj is IGH_Component ? "component" : "standaloneParam",
-        GhTypeGuid = obj.ComponentGuid.ToString(),
-        NickName = obj.NickName,
-        PivotX = obj.Attributes.Pivot.X,
-        PivotY = obj.Attributes.Pivot.Y,
-        ObjectXml = GhDocumentSnapshot.SerializeObject(obj),
-        Params = obj is IGH_Component c
-            ? c.Params.Input.Select((p, i) => Slot(p, "input", i)).Concat(c.Params.Output.Select((p, i) => Slot(p, "output", i))).ToList()
-            : new List<RtChunkParamSlot>(),
-    };
-
-    private static RtChunkParamSlot Slot(IGH_Param p, string side, int index) =>
-        new() { ParamGuid = p.InstanceGuid.ToString(), Side = side, Index = index };
+    public static RtChunkObject Of(IGH_DocumentObject obj) => obj is IGH_Component component
+        ? ProductionSyncTestHarness.ToComponentWire(component)
+        : ProductionSyncTestHarness.ToStandaloneParamWire(obj);
 
     public static RtChunkEdge Edge(IGH_Param source, IGH_Param target, int index) => new()
     {
