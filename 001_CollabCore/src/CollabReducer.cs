@@ -207,9 +207,14 @@ public sealed class CollabReducer
             }
 
             case ModifyObjectPayload modify:
-                // A ModifyObject with an unknown target or a null NewState is accepted without
-                // checks, and ApplyValidated then does nothing for an unknown target.
-                if (modify.NewState is not null && doc.Objects.TryGetValue(modify.TargetId, out var existing))
+                // An unknown target is rejected; a null NewState is accepted without checks.
+                if (!doc.Objects.TryGetValue(modify.TargetId, out var existing))
+                {
+                    throw new OperationRejectedException(op,
+                        $"ModifyObject target {modify.TargetId} does not exist in the canonical document");
+                }
+
+                if (modify.NewState is not null)
                 {
                     // Validation reduces to: the params the object would own under the new state
                     // must not include a param already owned by a DIFFERENT object than the target.

@@ -85,6 +85,7 @@ public class CollabReducerTests
             new ConnectEdgePayload(new Edge(ParamId.New(), owned.Id)),
             new CreateChunkPayload(new[] { Param() }, new[] { new Edge(ParamId.New(), owned.Id) }),
             new DeleteObjectPayload(ObjectId.New()),
+            new ModifyObjectPayload(ObjectId.New(), new ParamState("type", "renamed", new Point2D(0, 0)), null),
         };
 
         foreach (var payload in invalid)
