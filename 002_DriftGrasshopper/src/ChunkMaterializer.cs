@@ -269,15 +269,15 @@ public sealed class ChunkMaterializer
         if (target is null) missing.Add(edge.TargetParamId);
 
         // Writing by key means an edge that is queued again replaces its earlier pending entry.
-        // The edge may then appear twice in a waiting list, which WakeWaiters handles through its
-        // pending lookup.
+        // It is added to each waiting list only once, so WakeWaiters never wires it twice.
         _pendingByEdge[edge] = new PendingEdge(chunkId, edge, missing);
 
         foreach (var paramId in missing)
         {
             if (!_waitingByParamId.TryGetValue(paramId, out var waiters))
                 _waitingByParamId[paramId] = waiters = new List<Edge>();
-            waiters.Add(edge);
+            if (!waiters.Contains(edge))
+                waiters.Add(edge);
         }
     }
 

@@ -229,7 +229,7 @@ public static class GhSemanticExtractor
         GH_Scribble => ObjectKind.Scribble,
         IGH_Component => ObjectKind.Component,
         IGH_Param => ObjectKind.Param,
-        _ => ObjectKind.Cluster,
+        _ => ObjectKind.Annotation,
     };
 
     public static CollabObject ToCollabObject(IGH_DocumentObject obj)
@@ -241,7 +241,7 @@ public static class GhSemanticExtractor
             ObjectKind.Param => BuildParamState(obj),
             ObjectKind.Group => BuildGroupState((GH_Group)obj),
             ObjectKind.Scribble => BuildScribbleState((GH_Scribble)obj),
-            ObjectKind.Cluster => BuildClusterState(obj),
+            ObjectKind.Cluster or ObjectKind.Annotation => BuildClusterState(obj),
             _ => throw new InvalidOperationException($"unreachable ObjectKind {kind}"),
         };
 
@@ -294,8 +294,10 @@ public static class GhSemanticExtractor
     private static GroupState BuildGroupState(GH_Group group)
     {
         var members = group.ObjectIDs.Select(g => new ObjectId(g)).ToList();
-        return new GroupState(group.NickName, members,
-            System.Drawing.ColorTranslator.ToHtml(group.Colour));
+        // A translucent colour keeps its alpha as #AARRGGBB, which ColorTranslator.FromHtml reads back.
+        return new GroupState(group.NickName, members, group.Colour.A == 255
+            ? System.Drawing.ColorTranslator.ToHtml(group.Colour)
+            : $"#{group.Colour.ToArgb():X8}");
     }
 
     private static ScribbleState BuildScribbleState(GH_Scribble scribble)

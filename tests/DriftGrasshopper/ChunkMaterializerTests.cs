@@ -83,4 +83,25 @@ public class ChunkMaterializerTests
 
         Assert.Equal(0, m.PendingEdgeCount);
     }
+
+    [Fact]
+    public void ReappliedChunk_WiresItsParkedEdgeOnceTheSourceArrives()
+    {
+        var scratch = new GH_Document();
+        var slider = GhSemanticExtractor.ToCollabObject(Slider(scratch));
+        var add = GhSemanticExtractor.ToCollabObject(Addition(scratch));
+        var input = ((ComponentState)add.State).Params[0].Id;
+        var canvas = new GH_Document();
+        var m = new ChunkMaterializer(canvas);
+        var consumer = new ChunkCreated(new[] { add }, new[] { new Edge(new ParamId(slider.Id.Value), input) });
+        var consumerId = OperationId.New();
+        m.ApplyChunkCreated(consumerId, consumer);
+        m.ApplyChunkCreated(consumerId, consumer);
+
+        m.ApplyChunkCreated(OperationId.New(), new ChunkCreated(new[] { slider }, Array.Empty<Edge>()));
+
+        Assert.Equal(0, m.PendingEdgeCount);
+        Assert.True(m.IsChunkSettled(consumerId));
+        Assert.Equal(1, ((IGH_Param)canvas.FindObject(input.Value, false)!).SourceCount);
+    }
 }
