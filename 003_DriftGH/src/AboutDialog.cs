@@ -38,7 +38,7 @@ internal class AboutDialog : Window
         };
         // The logo is drawn smaller than its source, and this scaling mode sets how WPF resamples
         // it.
-        System.Windows.Media.RenderOptions.SetBitmapScalingMode(icon, System.Windows.Media.BitmapScalingMode.LowQuality);
+        System.Windows.Media.RenderOptions.SetBitmapScalingMode(icon, System.Windows.Media.BitmapScalingMode.HighQuality);
         stack.Children.Add(icon);
 
         // Name + version

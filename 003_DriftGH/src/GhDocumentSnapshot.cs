@@ -220,10 +220,13 @@ namespace DriftGH
 
             var existingWithoutPosition = SerializeObjectForComparison(existing, includePosition: false);
             var incomingWithoutPosition = SerializeObjectForComparison(incoming, includePosition: false);
+            // The incoming instance is discarded and never added to the document, so its params
+            // let go of the live sources they were relinked to and stay no one's recipients.
+            foreach (var p in EnumerateParams(incoming))
+                p.RemoveAllSources();
             if (existingWithoutPosition != incomingWithoutPosition) return false;
 
-            // Only the pivot is copied; the deserialized incoming instance is discarded and never
-            // added to the document.
+            // Only the pivot is copied.
             existing.Attributes.Pivot = incoming.Attributes.Pivot;
             existing.Attributes.ExpireLayout();
             return true;

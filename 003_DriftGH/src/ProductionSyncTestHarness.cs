@@ -38,9 +38,10 @@ public static class ProductionSyncTestHarness
         session.Welcome += w => welcomeStatus = $"welcome clientId={w.ClientId} hasSnapshot={w.HasSnapshot}";
 
         var connected = session.ConnectAsync(new Uri(serverUri), userName, docId, openFromGit: false);
-        // Wait returns false on timeout without cancelling the task, so a late connect can still
-        // complete on the abandoned session.
-        if (!connected.Wait(TimeSpan.FromSeconds(15))) { return "FAIL: ConnectAsync timed out"; }
+        // The wait is on WhenAny, so a faulted connect reaches the FAIL check below instead of
+        // throwing. It returns false on timeout without cancelling the task, so a late connect
+        // can still complete on the abandoned session.
+        if (!Task.WhenAny(connected).Wait(TimeSpan.FromSeconds(15))) { return "FAIL: ConnectAsync timed out"; }
         if (connected.IsFaulted) { return $"FAIL: ConnectAsync threw {connected.Exception?.GetBaseException()}"; }
 
         // Wait for the HELLO/WELCOME handshake (a separate async task) to actually
@@ -89,7 +90,8 @@ public static class ProductionSyncTestHarness
         session.AuthError += e => authStatus = $"AUTH_ERROR: {e?.Message}";
 
         var sent = session.SendAuthCodeAsync(code, redirectUri);
-        if (!sent.Wait(TimeSpan.FromSeconds(15))) { return "FAIL: SendAuthCodeAsync timed out"; }
+        if (!Task.WhenAny(sent).Wait(TimeSpan.FromSeconds(15))) { return "FAIL: SendAuthCodeAsync timed out"; }
+        if (sent.IsFaulted) { return $"FAIL: SendAuthCodeAsync threw {sent.Exception?.GetBaseException()}"; }
 
         // Polls up to 50 x 200 ms, about 10 seconds, for the auth reply after the code has been
         // sent.
@@ -184,7 +186,7 @@ public static class ProductionSyncTestHarness
         var sendTask = session.SendCreateChunkAsync(chunk);
         // On timeout or fault the guid log is still returned so the objects can be matched against
         // whatever partly arrived.
-        if (!sendTask.Wait(TimeSpan.FromSeconds(15))) { log.AppendLine("FAIL: SendCreateChunkAsync timed out"); return log.ToString(); }
+        if (!Task.WhenAny(sendTask).Wait(TimeSpan.FromSeconds(15))) { log.AppendLine("FAIL: SendCreateChunkAsync timed out"); return log.ToString(); }
         if (sendTask.IsFaulted) { log.AppendLine($"FAIL: {sendTask.Exception?.GetBaseException()}"); return log.ToString(); }
 
         log.AppendLine("OK: create_chunk sent");
@@ -228,7 +230,7 @@ public static class ProductionSyncTestHarness
         log.AppendLine($"futureSliderGuid(not yet sent)={sliderGuid}");
 
         var sendTask = session.SendCreateChunkAsync(chunk);
-        if (!sendTask.Wait(TimeSpan.FromSeconds(15))) { log.AppendLine("FAIL: SendCreateChunkAsync timed out"); return log.ToString(); }
+        if (!Task.WhenAny(sendTask).Wait(TimeSpan.FromSeconds(15))) { log.AppendLine("FAIL: SendCreateChunkAsync timed out"); return log.ToString(); }
         if (sendTask.IsFaulted) { log.AppendLine($"FAIL: {sendTask.Exception?.GetBaseException()}"); return log.ToString(); }
 
         log.AppendLine("OK: consumer chunk sent");
@@ -262,7 +264,7 @@ public static class ProductionSyncTestHarness
         // precondition held.
         log.AppendLine($"slider={slider.InstanceGuid} (should equal requested {sliderGuidStr})");
         var sendTask = session.SendCreateChunkAsync(chunk);
-        if (!sendTask.Wait(TimeSpan.FromSeconds(15))) { log.AppendLine("FAIL: SendCreateChunkAsync timed out"); return log.ToString(); }
+        if (!Task.WhenAny(sendTask).Wait(TimeSpan.FromSeconds(15))) { log.AppendLine("FAIL: SendCreateChunkAsync timed out"); return log.ToString(); }
         if (sendTask.IsFaulted) { log.AppendLine($"FAIL: {sendTask.Exception?.GetBaseException()}"); return log.ToString(); }
 
         log.AppendLine("OK: source chunk sent");

@@ -441,16 +441,18 @@ internal sealed class RealtimeSession : IDisposable
         }).ConfigureAwait(false);
         for (var i = 0; i < totalChunks; i++)
         {
-            // Chunks are cut on UTF-16 code units. A surrogate pair that straddles a 200k boundary
-            // is split between two chunks.
-            var start = i * ChunkSizeChars;
-            var length = Math.Min(ChunkSizeChars, content.Length - start);
+            // Chunks are cut on UTF-16 code units. A cut that would split a surrogate pair moves
+            // back one unit, so the pair travels whole in the next chunk.
+            var start = Cut(i * ChunkSizeChars);
+            var length = Cut(Math.Min(content.Length, (i + 1) * ChunkSizeChars)) - start;
             var data = length > 0 ? content.Substring(start, length) : string.Empty;
             await SendAsync(new RtContentChunk { TransferId = transferId, Seq = i, Data = data }).ConfigureAwait(false);
             UploadProgress?.Invoke((i + 1) / (double)totalChunks);
         }
         await SendAsync(new RtContentChunkEnd { TransferId = transferId }).ConfigureAwait(false);
         return transferId;
+
+        int Cut(int at) => at > 0 && at < content.Length && char.IsHighSurrogate(content[at - 1]) ? at - 1 : at;
     }
 
     // Sends a semantic core op (PayloadJson already a fully serialized WirePayload

@@ -63,6 +63,12 @@ public class GhDocumentSnapshotTests
         Assert.True(GhDocumentSnapshot.TryApplyPositionOnly(doc, x, GhDocumentSnapshot.SerializeObject(moved)));
         Assert.Equal(new PointF(40, 50), x.Attributes.Pivot);
         Assert.False(GhDocumentSnapshot.TryApplyPositionOnly(doc, x, "not xml"));
+
+        var panel = Panel(doc, x);
+        var movedPanel = Copy(panel);
+        movedPanel.Attributes.Pivot = new PointF(1, 2);
+        Assert.True(GhDocumentSnapshot.TryApplyPositionOnly(doc, panel, GhDocumentSnapshot.SerializeObject(movedPanel)));
+        Assert.Same(panel, Assert.Single(x.Recipients));
     }
 
     [Fact]
